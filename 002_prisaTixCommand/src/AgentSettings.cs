@@ -405,29 +405,27 @@ namespace prisaTix.Command
                     {
                         throw new AgentSettingsException("Could not create key in Windows event log registry key.");
                     }
-                    logging.Close();
                 }
                 finally
                 {
                     master.Close();
                 }
             }
-            else
+
+            try
             {
-                try
-                {
-                    // TypesSupported 7 is the value ReadEventLogEntry requires.
-                    logging.SetValue("EventMessageFile", "dtagent.dll");
-                    logging.SetValue("TypesSupported", 7);
-                }
-                finally
-                {
-                    logging.Close();
-                }
-                
-                // Cleared only after both values were written.
-                eventLogEntryNeedsRepair = false;
+                // The latest agent's library is the message file; ReadEventLogEntry checks that it
+                // exists and that TypesSupported is 7.
+                logging.SetValue("EventMessageFile", latestNativeAgent.is32bit ? latestNativeAgent.FileName32 : latestNativeAgent.FileName64);
+                logging.SetValue("TypesSupported", 7);
             }
+            finally
+            {
+                logging.Close();
+            }
+
+            // Cleared only after both values were written.
+            eventLogEntryNeedsRepair = false;
         }
 
         public ICollection<NativeAgent> NativeAgents

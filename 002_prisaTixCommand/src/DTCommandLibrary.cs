@@ -138,6 +138,29 @@ namespace prisaTix.Command
             set { _ServerName = value; }
         }
 
+        private int _ServerPort = 8020;
+        /// <summary>The port of the Prisatix Server's REST management interface</summary>
+        public int ServerPort
+        {
+            get { return _ServerPort; }
+            set { _ServerPort = value; }
+        }
+
+        private bool _Secure = true;
+        /// <summary>True to reach the Prisatix Server over https</summary>
+        public bool Secure
+        {
+            get { return _Secure; }
+            set { _Secure = value; }
+        }
+
+        /// <summary>Returns the system profiles of the Prisatix Server at ServerName (localhost when null)</summary>
+        public virtual string[] GetProfiles()
+        {
+            ServerRESTManagementInterface31 server = new ServerRESTManagementInterface31(ServerName == null ? "localhost" : ServerName, UserName, PassWord, ServerPort, Secure);
+            return server.GetProfiles();
+        }
+
         /// <summary>
         /// Quotes one argument for the Windows command-line parser. Backslashes are doubled only
         /// before a quote or at the end. For example, a\"b becomes "a\\\"b", and C:\dir\ becomes

@@ -34,6 +34,7 @@ namespace prisaTix.Command.RegistryHandler
         public const int KEY_WOW64_RES = 0x0300;
 
         // return values
+        public const int ERROR_SUCCESS = 0;
         public const int ERROR_NO_MORE_ITEMS = 259;
         /// <summary>
         /// Returned when the supplied buffer is too small; the needed size comes back in the
@@ -41,6 +42,9 @@ namespace prisaTix.Command.RegistryHandler
         /// </summary>
         public const int ERROR_MORE_DATA = 234;
         public const int ERROR_FILE_NOT_FOUND = 2;
+
+        // FormatMessage flags
+        public const int FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
 
         // registry value types
         public const int REG_NONE = 0;

@@ -300,8 +300,8 @@ namespace prisaTix.Command.RegistryHandler {
 
 					case DTNativeRegistryHandling.REG_MULTI_SZ:
 						// Read with an explicit length so the null separators between entries stay
-						// inside the returned string.
-						data = Marshal.PtrToStringUni(lpData, (int)dataLen);
+						// inside the returned string; dataLen counts bytes, two per character.
+						data = Marshal.PtrToStringUni(lpData, (int)dataLen / 2);
 						break;
 
 					case DTNativeRegistryHandling.REG_DWORD:
