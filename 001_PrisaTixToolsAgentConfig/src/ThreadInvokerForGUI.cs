@@ -4,9 +4,6 @@ namespace PrisaTix.Tools.AgentConfig {
 	using System.Collections.Generic;
 	using System.Text;
 	using System.Drawing;
-	using PrisaTix.Command.Admin;
-	using PrisaTix.Util.Diagnostics;
-	using PrisaTix.Command.Admin.Diagnostics;
 	
 	/// <summary>
 	/// Static helpers that marshal control access onto the thread that owns the control. Setters

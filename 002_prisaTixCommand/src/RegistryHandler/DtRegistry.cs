@@ -18,8 +18,23 @@ namespace prisaTix.Command.RegistryHandler {
 	[Serializable]
 	public class DtRegistry : IDtRegistry {
 		private RegistryMode mode;
+		[NonSerialized]
 		private UIntPtr key;
 		private string name;
+		/// <summary>
+		/// The handle is serialized as a number, since Mono cannot deserialize a UIntPtr.
+		/// </summary>
+		private UInt64 serializedKey;
+
+		[System.Runtime.Serialization.OnSerializing]
+		private void OnSerializing(System.Runtime.Serialization.StreamingContext context) {
+			serializedKey = key.ToUInt64();
+		}
+
+		[System.Runtime.Serialization.OnDeserialized]
+		private void OnDeserialized(System.Runtime.Serialization.StreamingContext context) {
+			key = new UIntPtr(serializedKey);
+		}
 
 		/// <summary>
 		/// A zero handle is rejected here, so every instance holds a non-zero handle.
