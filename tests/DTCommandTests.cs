@@ -56,6 +56,17 @@ namespace PrisaTix.Tests
         }
 
         [Fact]
+        public void ANewEntryTakesTheLowestFreeNumber()
+        {
+            foreach (string number in new[] { "1", "2", "4" })
+                DtRegistry.LocalMachine32.CreateSubKey(@"SOFTWARE\prisaTix\Agent\Whitelist\" + number).Close();
+
+            new DTCommand26().ConfigureApplication(APP, null, null, true);
+
+            Assert.Equal("demo.exe", Entry("3").GetValue("exec"));
+        }
+
+        [Fact]
         public void ExcludedAssembliesAndDeleteApplicationNeedAMatchingEntry()
         {
             DTCommand26 cmd = new DTCommand26();

@@ -23,9 +23,22 @@ namespace PrisaTix.Tools.AgentConfig
         /// </summary>
         public static void GetProcessBasicInfo(ProcessInfo processInfo, ManagementObject mgmtProc)
         {
-            processInfo.name = ReadProperty(mgmtProc, "Name");
-            processInfo.execPath = ReadProperty(mgmtProc, "ExecutablePath");
-            processInfo.fullCmdLine = ReadProperty(mgmtProc, "CommandLine");
+            string ReadProperty(string name)
+            {
+                try
+                {
+                    string value = (string)mgmtProc[name];
+                    return value != null ? value : PROCESSINFO_ERROR_MESSAGE;
+                }
+                catch (Exception)
+                {
+                    return PROCESSINFO_ERROR_MESSAGE;
+                }
+            }
+
+            processInfo.name = ReadProperty("Name");
+            processInfo.execPath = ReadProperty("ExecutablePath");
+            processInfo.fullCmdLine = ReadProperty("CommandLine");
             if (processInfo.fullCmdLine == PROCESSINFO_ERROR_MESSAGE)
             {
                 processInfo.cmdLine = PROCESSINFO_ERROR_MESSAGE;
@@ -123,19 +136,6 @@ namespace PrisaTix.Tools.AgentConfig
             catch (Exception)
             {
                 return null;
-            }
-        }
-
-        private static string ReadProperty(ManagementObject mgmtProc, string name)
-        {
-            try
-            {
-                string value = (string)mgmtProc[name];
-                return value != null ? value : PROCESSINFO_ERROR_MESSAGE;
-            }
-            catch (Exception)
-            {
-                return PROCESSINFO_ERROR_MESSAGE;
             }
         }
     }
