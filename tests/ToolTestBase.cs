@@ -26,7 +26,10 @@ namespace PrisaTix.Tests
         static ToolTestBase()
         {
             // Mono keeps Microsoft.Win32.Registry.LocalMachine in files under this folder.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prisatix-tests-mono-registry"));
+            string monoRegistry = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prisatix-tests-mono-registry");
+            if (System.IO.Directory.Exists(monoRegistry))
+                System.IO.Directory.Delete(monoRegistry, true);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", monoRegistry);
         }
 
         protected ToolTestBase()
