@@ -409,11 +409,12 @@ namespace PrisaTix.Tools.AgentConfig
 
         private void mButRemove_Click(object sender, System.EventArgs e)
         {
+            ListViewItem[] selected = ThreadInvokerForGUI.GetSelectedItems(mLstConfigurations);
             ArrayList entries = new ArrayList();
-            foreach (ListViewItem item in mLstConfigurations.SelectedItems)
+            foreach (ListViewItem item in selected)
                 entries.Add(item.Tag);
             mHandler.RemoveAppEntries(entries);
-            foreach (ListViewItem item in ThreadInvokerForGUI.GetSelectedItems(mLstConfigurations))
+            foreach (ListViewItem item in selected)
             {
                 mLstConfigurations.ConfiguredItems.Remove(item.Tag);
                 mLstConfigurations.Items.Remove(item);
