@@ -53,6 +53,17 @@ namespace PrisaTix.Tests
             Assert.Equal("demo.exe", second.GetValue("name"));
             Assert.Equal("-x", second.GetValue("cmdline"));
             second.Close();
+
+            // an executable without a folder is stored as "*" and found again under it
+            cmd.ConfigureApplication("solo.exe", null, null, true);
+            cmd.ConfigureApplication("solo.exe", null, null, false);
+            IDtRegistry solo = Entry("3");
+            Assert.Equal("*", solo.GetValue("path"));
+            Assert.Equal("False", solo.GetValue("active"));
+            solo.Close();
+            Assert.Null(Entry("4"));
+            Assert.True(cmd.DeleteApplication("solo.exe", null, null));
+            Assert.Null(Entry("3"));
         }
 
         [Fact]

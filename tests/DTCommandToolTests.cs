@@ -60,10 +60,8 @@ namespace PrisaTix.Tests
             try
             {
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + TempDir);
-                // Mono splits the argument string like a POSIX shell, so the unquoted "lib\dtdcmd.jar"
-                // loses its backslash (Windows would keep it).
                 string[] first = Run(cmd.Restart);
-                Assert.Equal(new[] { install, @".\jre\bin", "", "[-jar]", "[libdtdcmd.jar]", "[-restart]", "[-user]", "[ad min]", "[-pass]", "[pa\"ss]" }, first);
+                Assert.Equal(new[] { install, @".\jre\bin", "", "[-jar]", @"[lib\dtdcmd.jar]", "[-restart]", "[-user]", "[ad min]", "[-pass]", "[pa\"ss]" }, first);
 
                 cmd.ServerName = "dtserver";
                 string user = "[-user]\t[ad min]\t[-pass]\t[pa\"ss]\t[dtserver]";

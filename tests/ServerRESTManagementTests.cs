@@ -16,13 +16,6 @@ namespace PrisaTix.Tests
         const string PASSWORD = "s3cret";
         readonly StandInServer server;
 
-        static ServerRESTManagementTests()
-        {
-            // The client leaves the responses of its status-only calls open, and on Mono each one
-            // keeps a connection busy.
-            ServicePointManager.DefaultConnectionLimit = 100;
-        }
-
         public ServerRESTManagementTests()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);

@@ -209,7 +209,7 @@ namespace prisaTix.Command
                 psi.EnvironmentVariables["CLASSPATH"] = "";
                 psi.FileName = InstallationDirectory + "jre\\bin\\java.exe";
                 psi.WorkingDirectory = InstallationDirectory;
-                psi.Arguments = "-jar lib\\dtdcmd.jar " + arguments;
+                psi.Arguments = "-jar " + QuoteArgument("lib\\dtdcmd.jar") + " " + arguments;
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 try

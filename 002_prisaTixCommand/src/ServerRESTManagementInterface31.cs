@@ -290,10 +290,9 @@ namespace prisaTix.Command
         {
             ClearParameters();
 
-            // The response is not closed here, and the same applies to the other status-only calls
-            // below.
             HttpWebResponse webResponse = SendRESTRequest(String.Format("/rest/management/profiles/{0}/clear", profileName), true);
             int statusCode = (int)webResponse.StatusCode;
+            webResponse.Close();
             return 200 == statusCode;
         }
 
@@ -334,7 +333,9 @@ namespace prisaTix.Command
             ClearParameters();
 
             HttpWebResponse webResponse = SendRESTRequest(String.Format("/rest/management/profiles/{0}/enable", profileName), true);
-            return (webResponse.StatusCode == HttpStatusCode.OK);
+            bool ok = (webResponse.StatusCode == HttpStatusCode.OK);
+            webResponse.Close();
+            return ok;
         }
 
         public bool DisableProfile(string profileName)
@@ -342,7 +343,9 @@ namespace prisaTix.Command
             ClearParameters();
 
             HttpWebResponse webResponse = SendRESTRequest(String.Format("/rest/management/profiles/{0}/disable", profileName), true);
-            return (webResponse.StatusCode == HttpStatusCode.OK);
+            bool ok = (webResponse.StatusCode == HttpStatusCode.OK);
+            webResponse.Close();
+            return ok;
         }
 
         public bool ActivateProfileConfiguration(string profileName, string configname)
@@ -350,7 +353,9 @@ namespace prisaTix.Command
             ClearParameters();
 
             HttpWebResponse webResponse = SendRESTRequest(String.Format("/rest/management/profiles/{0}/configurations/{1}/activate", profileName, configname), true);
-            return (webResponse.StatusCode == HttpStatusCode.OK);
+            bool ok = (webResponse.StatusCode == HttpStatusCode.OK);
+            webResponse.Close();
+            return ok;
         }
 
         public virtual bool Shutdown()
@@ -359,6 +364,7 @@ namespace prisaTix.Command
 
             HttpWebResponse webResponse = SendRESTRequest("/rest/management/server/shutdown", true);
             int statusCode = (int)webResponse.StatusCode;
+            webResponse.Close();
             return 200 == statusCode;
         }
 
@@ -368,6 +374,7 @@ namespace prisaTix.Command
 
             HttpWebResponse webResponse = SendRESTRequest("/rest/management/server/restart", true);
             int statusCode = (int)webResponse.StatusCode;
+            webResponse.Close();
             return 200 == statusCode;
         }
 

@@ -12,6 +12,7 @@ namespace prisaTix.Command {
 			ClearParameters();
 			HttpWebResponse response = SendRESTRequest("/rest/management/server/shutdown", false);
 			int statusCode = (int)response.StatusCode;
+			response.Close();
 			return (statusCode == 200); // OK
 		}
 
@@ -23,6 +24,7 @@ namespace prisaTix.Command {
 			ClearParameters();
 			HttpWebResponse response = SendRESTRequest("/rest/management/server/restart", false);
 			int statusCode = (int)response.StatusCode;
+			response.Close();
 			return (statusCode == 200); // OK
 		}
 	}

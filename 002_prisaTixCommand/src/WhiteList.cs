@@ -19,6 +19,9 @@ namespace prisaTix.Command
     {
       String fileName = System.IO.Path.GetFileName(executable);
       String directory = System.IO.Path.GetDirectoryName(executable).TrimEnd('\\');
+      // An empty path is stored as the wildcard "*" (see AgentEntry.storeInRegistry).
+      if( directory.Length == 0 )
+        directory = "*";
       if( cmdLine == null )
         cmdLine = "";
 
