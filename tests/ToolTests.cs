@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using PrisaTix.Tools.AgentConfig;
 using prisaTix.Command;
@@ -187,6 +188,7 @@ namespace PrisaTix.Tests
         public void ActivateAndRedeployTheAgentAndCleanConflictingServiceSettings()
         {
             File.AppendAllText(RegistryFile, "[HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\OtherProfiler]\n\"Environment\"=multi_sz:\"COR_ENABLE_PROFILING=1\\0\"\n");
+            File.AppendAllText(RegistryFile, "[HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\ThirdProfiler]\n\"Environment\"=sz:\"COR_X=\u20ac1\"\n");
             string previousDirectory = Environment.CurrentDirectory;
             Environment.CurrentDirectory = TempDir;
             try
@@ -203,12 +205,23 @@ namespace PrisaTix.Tests
                 Assert.True(settings.CheckProfiling());
                 Assert.Equal(AGENT_GUID, settings.ActiveNativeAgent.guid);
                 Assert.Contains("[HKEY_LOCAL_MACHINE\\System\\CurrentControlSet\\Services\\OtherProfiler]\n\"Environment\"=hex(7):43,00,4f,00,52,00,5f,00", File.ReadAllText(Path.Combine(TempDir, "removedregentries.reg")));
+                Assert.Contains("[HKEY_LOCAL_MACHINE\\System\\CurrentControlSet\\Services\\ThirdProfiler]\n\"Environment\"=hex(7):43,00,4f,00,52,00,5f,00,58,00,3d,00,ac,20,31,00,00,00,00,00\n", File.ReadAllText(Path.Combine(TempDir, "removedregentries.reg")));
                 IDtRegistry cleaned = DtRegistry.LocalMachine64.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\OtherProfiler");
                 Assert.Null(cleaned.GetValue("Environment"));
                 cleaned.Close();
 
+                // a conflict whose backup cannot be written keeps its value
+                cleaned = DtRegistry.LocalMachine64.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\OtherProfiler");
+                cleaned.SetValue("Environment", "COR_ENABLE_PROFILING=1");
+                cleaned.Close();
+                File.Delete(Path.Combine(TempDir, "removedregentries.reg"));
+                Directory.CreateDirectory(Path.Combine(TempDir, "removedregentries.reg"));
+                AnswerMessageBox("Yes");
                 DtRegistry.LocalMachine32.OpenSubKey(@"SOFTWARE\Classes\CLSID").DeleteSubKeyTree(AGENT_GUID);
                 Click(window, "mButRedeploy");
+                cleaned = DtRegistry.LocalMachine64.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\OtherProfiler");
+                Assert.Equal("COR_ENABLE_PROFILING=1", cleaned.GetValue("Environment"));
+                cleaned.Close();
                 Assert.Equal(AGENT_GUID, ((NativeAgent)agents.Items[1]).guid);
                 agents.SelectedIndex = 0;
                 Click(window, "mButActivate");
@@ -217,6 +230,36 @@ namespace PrisaTix.Tests
             finally
             {
                 Environment.CurrentDirectory = previousDirectory;
+            }
+        }
+
+        [Fact]
+        public void ARefreshWhileTheRunningOneIsBlockedStartsNoSecondThread()
+        {
+            ProcessListModel model = ProcessListModel.Instance;
+            ManualResetEvent blocked = new ManualResetEvent(false), release = new ManualResetEvent(false), finished = new ManualResetEvent(false);
+            int reports = 0, starts = 0;
+            EventHandler<ProcessListModel.IntEventArg> progress = delegate { if (Interlocked.Increment(ref reports) == 1) { blocked.Set(); release.WaitOne(); } };
+            EventHandler started = delegate { Interlocked.Increment(ref starts); };
+            EventHandler done = delegate { finished.Set(); };
+            model.RefreshProcessesProgressChanged += progress;
+            model.RefreshProcessesStarted += started;
+            model.RefreshProcessesFinished += done;
+            try
+            {
+                model.RefreshCurrentProcesses();
+                Assert.True(blocked.WaitOne(10000));
+                model.RefreshCurrentProcesses();
+                release.Set();
+                Assert.True(finished.WaitOne(20000));
+                Assert.Equal(1, starts);
+            }
+            finally
+            {
+                release.Set();
+                model.RefreshProcessesProgressChanged -= progress;
+                model.RefreshProcessesStarted -= started;
+                model.RefreshProcessesFinished -= done;
             }
         }
 

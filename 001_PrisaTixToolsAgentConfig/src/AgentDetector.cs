@@ -42,6 +42,7 @@ namespace PrisaTix.Tools.AgentConfig
                     result.IsBootstrapAgentDllLoaded = DllLoadedStatus.Error;
                     result.IsAgentCoreDllLoaded = DllLoadedStatus.Error;
                     result.IsOneAgentCoreDllLoaded = DllLoadedStatus.Error;
+                    result.IsOneAgentDotnetDllLoaded = DllLoadedStatus.Error;
                     result.IsMscorlibNativeImageDllLoaded = DllLoadedStatus.Error;
                     return result;
                 }

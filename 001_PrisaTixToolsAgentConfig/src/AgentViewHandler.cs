@@ -170,14 +170,21 @@ namespace PrisaTix.Tools.AgentConfig
                 prisaTix.Command.RegistryHandler.IDtRegistry lWhitelistKey = prisaTix.Command.RegistryHandler.DtRegistry.LocalMachine32.OpenSubKey("SOFTWARE\\prisaTix\\Agent\\Whitelist");
                 if( lWhitelistKey != null )
                 {
-                    foreach (AgentEntry entry in entries)
+                    try
                     {
-                        // An entry without a Setting has never been stored, so it has no subkey to
-                        // delete.
-                        if (entry.Setting != null)
+                        foreach (AgentEntry entry in entries)
                         {
-                            lWhitelistKey.DeleteSubKey(entry.Setting);
+                            // An entry without a Setting has never been stored, so it has no subkey
+                            // to delete.
+                            if (entry.Setting != null)
+                            {
+                                lWhitelistKey.DeleteSubKey(entry.Setting);
+                            }
                         }
+                    }
+                    finally
+                    {
+                        lWhitelistKey.Close();
                     }
                 }
             }catch (prisaTix.Command.RegistryHandler.DtRegistryException)

@@ -33,8 +33,9 @@ namespace PrisaTix.Tools.AgentConfig {
                 for (int i = 0; i < subKeyNames.Length; i++) {
                     // A subkey that cannot be opened or read is skipped so one bad service entry
                     // does not stop the scan.
+                    IDtRegistry subKey = null;
                     try {
-                        IDtRegistry subKey = services.OpenSubKey(subKeyNames[i]);
+                        subKey = services.OpenSubKey(subKeyNames[i]);
                         if (subKey != null) {
                             string s = (string) subKey.GetValue(ENVIRONMENT_VALUE);
                             if (s != null) {
@@ -54,7 +55,8 @@ namespace PrisaTix.Tools.AgentConfig {
                         }
                     }
                     catch (DtRegistryException) {
-                        // simply catch and continue
+                        // simply close and continue
+                        if (subKey != null) subKey.Close();
                     }
                 }
                 // close SERVICE_KEY
@@ -64,21 +66,19 @@ namespace PrisaTix.Tools.AgentConfig {
 
         /// <summary>
         /// Builds the hex(7) body of a .reg line as UTF-16LE bytes. For "A" followed by two NULs
-        /// the result is "41,00,00,00,00,00".
+        /// the result is "41,00,00,00,00,00"; a value without them gets them appended.
         /// </summary>
         private static String GetHexValueForLogFile (String envValue) {
             string strLogEntry = "";
-            char[] chars = envValue.ToCharArray();
-            // Stops one before the end because each step looks at the next char; if no double NUL
-            // appears, the last char is dropped and no terminator is written.
+            // The appended double NUL ends the loop for a value that lacks its own.
+            char[] chars = (envValue + "\0\0").ToCharArray();
             for (int idx = 0; idx < chars.Length - 1; idx++) {
                 if (chars[idx] == 0 && chars[idx+1] == 0) {
                     strLogEntry += "00,00,00,00";
                     break;
                 } else {
-                    // Emits only the low byte of each char and a zero high byte, so this is exact
-                    // only for chars below 0x100.
-                    strLogEntry += String.Format("{0:x2}", (int)chars[idx]) + ",00,";
+                    // low byte, then high byte
+                    strLogEntry += String.Format("{0:x2},{1:x2},", chars[idx] & 0xff, chars[idx] >> 8);
                 }
             }
             return strLogEntry;
@@ -91,8 +91,8 @@ namespace PrisaTix.Tools.AgentConfig {
         /// <param name="registryHKLM32"></param>
         /// <param name="registryHKLM64"></param>
         public static void CheckOtherToolsInstalled(IDtRegistry registryHKLM32, IDtRegistry registryHKLM64) {
+            ArrayList foundKeys = new ArrayList();
             try {
-                ArrayList foundKeys = new ArrayList();
                 GetEnvironmentRegistryKeys(registryHKLM32, foundKeys);
                 // Both registry views feed one list, so the same service path can be found twice.
                 GetEnvironmentRegistryKeys(registryHKLM64, foundKeys);
@@ -127,6 +127,7 @@ namespace PrisaTix.Tools.AgentConfig {
 
                 if (MessageBox.Show(sMessage, "Detected conflict with previously installed profiling tools", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes) {
                     // save the removed values to a registry file
+                    bool saved = false;
                     try {
                         // The backup goes to the process working directory, not the executable
                         // folder, and replaces any earlier file of the same name.
@@ -135,9 +136,10 @@ namespace PrisaTix.Tools.AgentConfig {
                         if (!path.EndsWith("\\")) path += "\\";
                         path += LOG_FILENAME;
 
-                        StreamWriter sw = File.CreateText(path);
-                        sw.Write(regfile);
-                        sw.Close();
+                        using (StreamWriter sw = File.CreateText(path)) {
+                            sw.Write(regfile);
+                        }
+                        saved = true;
                         MessageBox.Show("Removed registry values have been saved to the registry file: "+path+"\n\nTo restore these values either import this file "+
                             "or re-install your other installed profiling tools",
                             "Prisatix .NET Agent Configuration", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -147,16 +149,18 @@ namespace PrisaTix.Tools.AgentConfig {
                         prisaTix.Command.EventLogWrapper.WriteEntry("Prisatix .NET Agent Configuration", "Warning writing log file: " + exc.Message, System.Diagnostics.EventLogEntryType.Warning);
                     }
 
-                    // remove all the entries that we have printed here
-                    foreach (IDtRegistry key in foundKeys) {
-                        // Each deletion is attempted on its own so one failure does not leave the
-                        // rest untouched.
-                        try {
-                            key.DeleteValue(ENVIRONMENT_VALUE);
-                        }
-                        catch (Exception exc) {
-                            // cannot print it in log file, because logging is (maybe) turned off
-                            prisaTix.Command.EventLogWrapper.WriteEntry("Prisatix .NET Agent Configuration", "Warning deleting registry value: " + exc.Message, System.Diagnostics.EventLogEntryType.Warning);
+                    // remove all the entries that we have printed here, but only once they are saved
+                    if (saved) {
+                        foreach (IDtRegistry key in foundKeys) {
+                            // Each deletion is attempted on its own so one failure does not leave the
+                            // rest untouched.
+                            try {
+                                key.DeleteValue(ENVIRONMENT_VALUE);
+                            }
+                            catch (Exception exc) {
+                                // cannot print it in log file, because logging is (maybe) turned off
+                                prisaTix.Command.EventLogWrapper.WriteEntry("Prisatix .NET Agent Configuration", "Warning deleting registry value: " + exc.Message, System.Diagnostics.EventLogEntryType.Warning);
+                            }
                         }
                     }
                     // close all foundKeys afterwards
@@ -165,6 +169,7 @@ namespace PrisaTix.Tools.AgentConfig {
                         // them open.
                         key.Close();
                     }
+                    foundKeys.Clear();
                 } else {
                     MessageBox.Show("Prisatix might not work correctly on your local .NET Applications due to the conflicting registry values.\n"+
                             "In case you run into problems perform this registry check again by clicking on the Activate or Redeploy button",
@@ -173,11 +178,16 @@ namespace PrisaTix.Tools.AgentConfig {
                     foreach (IDtRegistry key in foundKeys) {
                         key.Close();
                     }
+                    foundKeys.Clear();
                 }
             }
             catch (Exception exc) {
                 // Any failure in the check is only logged, so calling code continues as if no
-                // conflict was found.
+                // conflict was found. Keys still open are closed; both branches empty the list once
+                // they have closed theirs.
+                foreach (IDtRegistry key in foundKeys) {
+                    key.Close();
+                }
                 prisaTix.Command.EventLogWrapper.WriteEntry("Prisatix .NET Agent Configuration", "Problems checking for conflicting tools: " + exc.Message, System.Diagnostics.EventLogEntryType.Information);
             }
         }

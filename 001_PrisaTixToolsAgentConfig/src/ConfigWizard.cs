@@ -74,12 +74,10 @@ namespace PrisaTix.Tools.AgentConfig
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            // Runs before the disposing check, so page 1 is hidden on every dispose path,
-            // including finalization.
-            configWizardPage1.HideConfigWizardPage1();
-
             if (disposing)
             {
+                // Only on an explicit dispose: the finalizer must not call into child controls.
+                configWizardPage1.HideConfigWizardPage1();
                 if (components != null)
                     components.Dispose();
             }

@@ -632,6 +632,7 @@ namespace PrisaTix.Tools.AgentConfig
                 // the text check again.
                 rbBrowseFileSystem.Checked = true;
             }
+            fdlg.Dispose();
         }
 
         private void btCreate_Click(object sender, System.EventArgs e)

@@ -728,7 +728,7 @@ namespace PrisaTix.Tools.AgentConfig
 				mLstPath.Text = "<any>";
 			}
 
-			if (!mAgentEntry.Path.Equals(mLstPath.Text))
+			if (!mLstPath.Text.Equals(mAgentEntry.Path))
 			{
 				mAgentEntry.Path = mLstPath.Text;
 				mAgentEntry.Dirty = true;

@@ -113,7 +113,8 @@ namespace PrisaTix.Tools.AgentConfig
 
 		public void RefreshCurrentProcesses()
 		{
-			if (refreshThread != null && refreshThread.IsAlive && refreshThread.ThreadState == System.Threading.ThreadState.Background)
+			// Background is a flag, so a refresh blocked in a call (WaitSleepJoin) also counts.
+			if (refreshThread != null && refreshThread.IsAlive && (refreshThread.ThreadState & System.Threading.ThreadState.Background) != 0)
 			{
 				EventLogWrapper.WriteDebugEntry("ProcessListModel#RefreshCurrentProcesses", "There is already a running thread for refreshing the process list. No new one will be created for now.", EventLogEntryType.Information);
 				return;
@@ -166,7 +167,7 @@ namespace PrisaTix.Tools.AgentConfig
 					}
 
 
-                    pInfo.cachedModules = ProcessUserUtil.GetProcessModulesWithRetry(System.Diagnostics.Process.GetProcessById(pInfo.id), 1);
+                    pInfo.cachedModules = ProcessUserUtil.GetProcessModulesWithRetry(currentProc, 1);
 
 					if (pInfo.type == ProcessInfo.ProcessType.Unknown)
 						pInfo.type = ProcessUserUtil.GetDotNetProcessType(pInfo);
@@ -232,7 +233,12 @@ namespace PrisaTix.Tools.AgentConfig
 				if (RefreshProcessesFinished != null)
 					RefreshProcessesFinished(this, null);
 			}
-			catch { }
+			catch (Exception e)
+			{
+				EventLogWrapper.WriteEntry("ProcessListModel#RefreshCurrentProcesses", "Refreshing the list of current processes failed:\n" + e.Message, EventLogEntryType.Warning);
+				if (RefreshProcessesFinished != null)
+					RefreshProcessesFinished(this, null);
+			}
 			finally
 			{
 				// Clearing the flag keeps the next refresh from stopping at once; setting the
@@ -328,7 +334,10 @@ namespace PrisaTix.Tools.AgentConfig
 
 					// A cached entry is reused so fields filled by earlier refreshes, such as type
 					// and modules, are kept; basic info is queried only for new ids.
-					if (ProcessListModel.processList.TryGetValue(pID, out processInfo) == false)
+					bool cached;
+					lock (processList)
+						cached = ProcessListModel.processList.TryGetValue(pID, out processInfo);
+					if (cached == false)
 					{
 						processInfo = new ProcessInfo
 						{

@@ -298,7 +298,7 @@ namespace PrisaTix.Tools.AgentConfig {
 					listViewItem.ListView.BeginInvoke(new SetSubItemValueInvoker(SetSubItemValue), listViewItem, subItemIdx, val);
 				} else {
 					// When this loop runs, it appends blank sub-items at the end of the item.
-					for (int i=listViewItem.SubItems.Count-1;i<=subItemIdx;i++) {
+					for (int i=listViewItem.SubItems.Count;i<=subItemIdx;i++) {
 						listViewItem.SubItems.Add(string.Empty);
 					}
 					listViewItem.SubItems[subItemIdx].Text=val;
