@@ -91,6 +91,12 @@ namespace PrisaTix.Tests
             Assert.Null(settings.ActiveNativeAgent);
             Assert.False(agent.Active);
             Assert.False(settings.CheckProfiling());
+
+            // a registry that cannot be written (here: a folder in place of its file) is reported
+            System.Environment.SetEnvironmentVariable("PRISATIX_REGISTRY", TempDir);
+            try { Assert.False(settings.SetProfiling(true, agent)); }
+            finally { System.Environment.SetEnvironmentVariable("PRISATIX_REGISTRY", RegistryFile); }
+            Assert.Null(settings.ActiveNativeAgent);
         }
 
         [Fact]
@@ -187,6 +193,8 @@ namespace PrisaTix.Tests
             Assert.Equal("5.6.0 1234 SP1 (x86/x64)", both.ToString());
             Assert.Equal(new System.Version(5, 6, 0, 1234), both.FileVersion);
             Assert.Equal("dtagent 5.6.0 1234", both.AgentName);
+            Assert.Equal("dtagent ", new NativeAgent(GUID_40, null, null, null, null, null, null, true, false, "a.dll", null).AgentName);
+            Assert.Single(new System.Collections.Generic.HashSet<NativeAgent> { both, new NativeAgent(GUID_40, "5.7", null, "C:\\A", "C:\\B", null, null, true, true, null, null) });
             Assert.Equal(NativeAgent.STR_AGENT_NONE, none.ToString());
             Assert.Null(new NativeAgent(GUID_40, "4.x.2", "", "C:\\A", null, null, null, false, true, "a.dll", null).InstallationPath32);
             Assert.Equal(new System.Version(4, 0, 0, 0), new NativeAgent(GUID_40, "4.x.2", "", null, null, null, null, false, false, null, null).FileVersion);

@@ -24,6 +24,7 @@ namespace PrisaTix.Tests
             Assert.Equal(5, read.GetValue("d"));
             Assert.Equal(-1, read.GetValue("u"));
             Assert.Equal(1L << 40, read.GetValue("q"));
+            Assert.Equal("", read.GetValue("n"));
             Assert.Equal("x", read.GetValue("missing", "x"));
             Assert.Equal(new[] { "s", "d", "u", "q", "n" }, read.GetValueNames());
             Assert.Equal(new[] { "child" }, read.GetSubKeyNames());
@@ -42,6 +43,14 @@ namespace PrisaTix.Tests
             Assert.Contains("Access is denied", e.Message);
             parent.DeleteSubKeyTree("Test");
             Assert.Null(parent.OpenSubKey("Test"));
+
+            // names longer than 127 characters enumerate whole
+            string longName = new string('n', 200);
+            IDtRegistry longKey = parent.CreateSubKey(longName);
+            longKey.SetValue(longName, "v");
+            Assert.Equal(new[] { longName }, longKey.GetValueNames());
+            longKey.Close();
+            Assert.Equal(new[] { longName }, parent.GetSubKeyNames());
             parent.Close();
         }
 

@@ -391,14 +391,10 @@ namespace prisaTix.Command
     /// </summary>
     internal bool DeleteInRegistry(IDtRegistry whiteListKey)
     {
-      // The 64-bit view is used only when the 32-bit view is null.
-      IDtRegistry localMachine = DtRegistry.LocalMachine32 ?? DtRegistry.LocalMachine64;
-
       // check if registry-key to AgentEntry is valid
       if( this.mAgentKey != null ) 
       {
-        IDtRegistry whitelist = localMachine.OpenSubKey( REG_KEY_SETTINGS);
-        whitelist.DeleteSubKey( this.mAgentKey ) ; 
+        whiteListKey.DeleteSubKey( this.mAgentKey ) ; 
         return true;
       }
       return false;

@@ -440,8 +440,9 @@ namespace prisaTix.Command
         
         /// <summary>
         /// Writes the environment values and then updates the Active flags, so at most one agent is
-        /// marked active. Registry errors are written to the event log rather than thrown. If the
-        /// error comes before the flag update, the active agent stays as it was.
+        /// marked active. Registry errors are written to the event log rather than thrown, and
+        /// false is returned. If the error comes before the flag update, the active agent stays as
+        /// it was.
         /// </summary>
         public bool SetProfiling(bool enable, NativeAgent agent)
         {
@@ -472,6 +473,7 @@ namespace prisaTix.Command
             catch (prisaTix.Command.RegistryHandler.DtRegistryException e)
             {
                 EventLogWrapper.WriteEntry("SetProfiling", e.ToString());
+                return false;
             }
             return true;
         }
@@ -483,7 +485,7 @@ namespace prisaTix.Command
         {
             if (HKLMKey == null) return; //return in case of working on 32 bit os
 
-            prisaTix.Command.RegistryHandler.IDtRegistry environment = local_machine32.OpenSubKey(ENV_REG_KEY);
+            prisaTix.Command.RegistryHandler.IDtRegistry environment = HKLMKey.OpenSubKey(ENV_REG_KEY);
             if (environment == null) return; // throw in case of 64bit when reading eg. 32bit which no longer works (handled by try/catch)
 
             try

@@ -52,13 +52,12 @@ namespace prisaTix.Command
                         // "3.5.2".
                         foreach (string key in RegistryKey.GetSubKeyNames())
                         {
-                            if (key.StartsWith("3."))
+                            string[] parts = key.Split('.');
+                            int version;
+                            // The minor version and the revision are read whole, up to the next
+                            // dot; a key whose minor version is not a number is skipped.
+                            if (key.StartsWith("3.") && int.TryParse(parts[1], out version))
                             {
-                                // Reads only one digit for the minor version and one for the
-                                // revision, so "3.10" is read as minor 1, and a short key such as
-                                // "3.5" throws when the revision is read.
-                                int version = int.Parse(key.Substring(2, 1));
-
                                 if (version > maxVersion)
                                 {
                                     maxVersion = version;
@@ -68,8 +67,8 @@ namespace prisaTix.Command
                                 }
                                 if (version == maxVersion && maxVersion >= 5)
                                 {
-                                    int revision = int.Parse(key.Substring(4, 1));
-                                    if (revision > maxRevision)
+                                    int revision;
+                                    if (parts.Length > 2 && int.TryParse(parts[2], out revision) && revision > maxRevision)
                                     {
                                         maxRevision = revision;
                                     }
@@ -92,8 +91,8 @@ namespace prisaTix.Command
                         VersionedRegistry = RegistryKey.OpenSubKey(KeyString);
                         try
                         {
-                            // If the chosen key lacks "user.dir", the cached value stays null, and
-                            // the EndsWith call below throws.
+                            // If the chosen key lacks "user.dir", the cached value stays null and
+                            // the getter returns null.
                             _InstallationDirectory = (string)VersionedRegistry.GetValue("user.dir");
                         }
                         finally
@@ -109,7 +108,7 @@ namespace prisaTix.Command
                 // Guarantees a trailing backslash so relative paths such as "jre\\bin\\java.exe"
                 // can be appended directly. A value assigned through the setter is also normalised
                 // here on first read.
-                if (!_InstallationDirectory.EndsWith("\\"))
+                if (_InstallationDirectory != null && !_InstallationDirectory.EndsWith("\\"))
                 {
                     _InstallationDirectory += "\\";
                 }
@@ -219,7 +218,7 @@ namespace prisaTix.Command
                     EventLogWrapper.WriteEntry("DTCommandLibrary Executing dtdcmd", String.Format("@{0}: {1}", InstallationDirectory, arguments.Replace("-pass " + QuoteArgument(PassWord), "-pass ****")));
                     // Starts the tool without waiting for it, so true means only that it launched,
                     // not that the command succeeded.
-                    Process.Start(psi);
+                    Process.Start(psi).Dispose();
                     return true;
                 }
                 catch (Exception e)

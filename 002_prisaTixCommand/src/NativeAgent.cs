@@ -75,7 +75,7 @@ namespace prisaTix.Command
     public String AgentName {
       get{
         // Built from the raw version string, not the parsed FileVersion.
-        return "dtagent "+version.ToString();
+        return "dtagent "+version;
         }
     }
 
@@ -194,11 +194,11 @@ namespace prisaTix.Command
 
 
     /// <summary>
-    /// Uses reference identity, so two entries that are Equal can still give different hash codes.
+    /// Built from the fields Equals compares, so agents that are Equal give the same hash code.
     /// </summary>
     public override int GetHashCode()
     {
-      return base.GetHashCode ();
+      return (this.mGuid + "|" + this.InstallationPath32 + "|" + this.InstallationPath64).GetHashCode();
     }
   }
 }

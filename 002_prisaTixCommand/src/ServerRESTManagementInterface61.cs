@@ -52,10 +52,10 @@ namespace prisaTix.Command {
 			}
 			if (additionalProperties != null) {
 				XmlElement additionalMetaDataSection = (XmlElement)testRunElement.AppendChild(document.CreateElement("additionalMetaData"));
-				// Keys become XML attribute names, so only word characters are accepted. Entries
-				// with a null key or value are skipped, and keys or values that are not strings
-				// throw on the cast.
-				Regex regex = new Regex("^\\w+$");
+				// Keys become XML attribute names, so only word characters not starting with a digit
+				// are accepted. Entries with a null key or value are skipped, and keys or values that
+				// are not strings throw on the cast.
+				Regex regex = new Regex("^(?!\\d)\\w+$");
 				foreach (DictionaryEntry kvp in additionalProperties) {
 					if (kvp.Key != null && kvp.Value != null) {
 						if (!regex.IsMatch((string)kvp.Key)) {

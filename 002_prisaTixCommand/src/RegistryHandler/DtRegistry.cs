@@ -140,6 +140,9 @@ namespace prisaTix.Command.RegistryHandler {
 		/// </summary>
 		public void DeleteSubKeyTree(string name) {
 			IDtRegistry subKey = this.OpenSubKey(name);
+			if (subKey == null) {
+				throw new DtRegistryException("Deleting Key " + name + " failed! (not found)");
+			}
 
 			try {
 				foreach (string valueName in subKey.GetValueNames()) {
@@ -170,7 +173,8 @@ namespace prisaTix.Command.RegistryHandler {
 		/// An error occurred while getting existing subkey names.
 		/// </exception>
 		public string[] GetSubKeyNames() {
-			IntPtr lpName = Marshal.AllocHGlobal(255);
+			// 255 UTF-16 characters, as passed in size below.
+			IntPtr lpName = Marshal.AllocHGlobal(255 * 2);
 			int size;
 			int index, result;
 			StringCollection strings;
@@ -230,7 +234,8 @@ namespace prisaTix.Command.RegistryHandler {
 		/// An error occurred while getting existing value names.
 		/// </exception>
 		public string[] GetValueNames() {
-			IntPtr lpName = Marshal.AllocHGlobal(255);
+			// 255 UTF-16 characters, as passed in size below.
+			IntPtr lpName = Marshal.AllocHGlobal(255 * 2);
 			int size;
 			int index, result;
 			StringCollection strings;
@@ -307,10 +312,10 @@ namespace prisaTix.Command.RegistryHandler {
 				}
 
 				switch (type) {
-					// REG_NONE data is read as a string, the same way as REG_SZ.
+					// REG_NONE data is read as a string, the same way as REG_SZ; no data reads as "".
 					case DTNativeRegistryHandling.REG_NONE:
 					case DTNativeRegistryHandling.REG_SZ:
-						data = Marshal.PtrToStringUni(lpData);
+						data = dataLen == 0 ? "" : Marshal.PtrToStringUni(lpData);
 						break;
 
 					case DTNativeRegistryHandling.REG_MULTI_SZ:
@@ -367,6 +372,9 @@ namespace prisaTix.Command.RegistryHandler {
 						lpValue = Marshal.AllocHGlobal(8);
 						lpValueLen = 8;
 						Marshal.WriteInt64(lpValue, value is UInt64 ? unchecked((long)(ulong)value) : (long)value);
+					}
+					else {
+						throw new DtRegistryException("Value has unsupported type");
 					}
 				}
 
