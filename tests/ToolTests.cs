@@ -263,6 +263,35 @@ namespace PrisaTix.Tests
             }
         }
 
+        [Fact]
+        public void AnAbortWaitsForTheBlockedRefreshAndStopsIt()
+        {
+            ProcessListModel model = ProcessListModel.Instance;
+            ManualResetEvent blocked = new ManualResetEvent(false), release = new ManualResetEvent(false);
+            bool finished = false;
+            EventHandler<ProcessListModel.IntEventArg> progress = delegate { blocked.Set(); release.WaitOne(); };
+            EventHandler done = delegate { finished = true; };
+            model.RefreshProcessesProgressChanged += progress;
+            model.RefreshProcessesFinished += done;
+            try
+            {
+                // A run still ending from an earlier test starts no new one, so ask until one reports.
+                do model.RefreshCurrentProcesses(); while (!blocked.WaitOne(200));
+                Thread abort = new Thread(model.AbortRefreshCurrentProcesses);
+                abort.Start();
+                Assert.False(abort.Join(500));
+                release.Set();
+                Assert.True(abort.Join(20000));
+                Assert.False(finished);
+            }
+            finally
+            {
+                release.Set();
+                model.RefreshProcessesProgressChanged -= progress;
+                model.RefreshProcessesFinished -= done;
+            }
+        }
+
         /// <summary>A .NET child process (Mono's C# shell waiting for input) with the given profiler settings.</summary>
         static Process StartProfiledChild()
         {

@@ -101,9 +101,10 @@ namespace PrisaTix.Tools.AgentConfig
 		// called by: PropertyChangingMessageFilter#CheckOperation
 		public void AbortRefreshCurrentProcesses()
 		{
-			// ThreadState is a flags value, so equality with Background holds only while the
-			// thread is running and not blocked.
-			if (refreshThread != null && refreshThread.IsAlive && refreshThread.ThreadState == System.Threading.ThreadState.Background && refreshThreadAbortRequested == false)
+			// Read once, because the refresh thread clears the field when it ends. Background is a
+			// flag, so a refresh blocked in a call (WaitSleepJoin) is aborted too.
+			Thread thread = refreshThread;
+			if (thread != null && thread.IsAlive && (thread.ThreadState & System.Threading.ThreadState.Background) != 0 && refreshThreadAbortRequested == false)
 			{
 				refreshThreadAbortRequested = true;
 				// Blocks until the refresh thread sets the event in its finally block.
@@ -114,7 +115,8 @@ namespace PrisaTix.Tools.AgentConfig
 		public void RefreshCurrentProcesses()
 		{
 			// Background is a flag, so a refresh blocked in a call (WaitSleepJoin) also counts.
-			if (refreshThread != null && refreshThread.IsAlive && (refreshThread.ThreadState & System.Threading.ThreadState.Background) != 0)
+			Thread thread = refreshThread;
+			if (thread != null && thread.IsAlive && (thread.ThreadState & System.Threading.ThreadState.Background) != 0)
 			{
 				EventLogWrapper.WriteDebugEntry("ProcessListModel#RefreshCurrentProcesses", "There is already a running thread for refreshing the process list. No new one will be created for now.", EventLogEntryType.Information);
 				return;
