@@ -29,7 +29,7 @@ namespace prisaTix.Command
     private const String REG_VAL_COMMANDLINE = "cmdline";
     private const String REG_VAL_EXCLUDEDASSEMBLIES = "excludedassemblies";
     private const String REG_VAL_DEBUGFLAGS = "debugflags";
-    private const String REG_VAL_MEASUREVERHEAD = "measureoverhead";
+    private const String REG_VAL_MEASUREOVERHEAD = "measureoverhead";
     private const String REG_VAL_STORAGE = "storage";
     
     public const String W3W_PROCESS_NAME = "w3wp.exe";
@@ -179,21 +179,20 @@ namespace prisaTix.Command
       else { 
         // Picks the lowest number, starting at 1, that has no subkey yet; e.g. with 1, 2 and 4
         // present the entry becomes 3.
-        int z= 0;
-        String[] tmp = whiteListKey.GetSubKeyNames();
+        int number= 0;
+        String[] existingKeys = whiteListKey.GetSubKeyNames();
         while( nextagent == null ) { // Bei allen vorhandenen versuchen
-          z++;
-          this.mAgentKey = "" + z;
+          number++;
+          this.mAgentKey = "" + number;
           // auf "Leerstelle" prüfen - existiert bereits ein Eintrag?
-          bool freeEntry = false;
-          foreach (String existing in tmp) {
-            // Here a match means the number is taken, despite the flag's name.
+          bool entryTaken = false;
+          foreach (String existing in existingKeys) {
             if(existing.Equals(this.mAgentKey) ) {
-              freeEntry = true;
+              entryTaken = true;
               break;
             }
           }
-          if( !freeEntry) {
+          if( !entryTaken) {
             IDtRegistry myAgent = regkey.OpenSubKey( REG_KEY_SETTINGS );
             try {
               nextagent = myAgent.CreateSubKey( this.mAgentKey );
@@ -214,7 +213,7 @@ namespace prisaTix.Command
         // Booleans are stored as "True"/"False" and numbers as decimal strings; readRegKey parses
         // them back from strings.
         nextagent.SetValue(REG_VAL_ACTIVE, mfActive.ToString());
-        nextagent.SetValue( REG_VAL_NAME, mstrAgentName.ToString()); 
+        nextagent.SetValue( REG_VAL_NAME, mstrAgentName); 
 
         // An empty path is stored as the wildcard "*".
         nextagent.SetValue( REG_VAL_PATH, mstrPath == null || mstrPath.Length == 0 ? "*" : mstrPath ); 
@@ -290,9 +289,9 @@ namespace prisaTix.Command
 
         // Only a true flag is written; false is represented by the value's absence.
         if( this.mfMeasureOverhead )
-          nextagent.SetValue( REG_VAL_MEASUREVERHEAD, mfMeasureOverhead.ToString() );
+          nextagent.SetValue( REG_VAL_MEASUREOVERHEAD, mfMeasureOverhead.ToString() );
         else 
-          nextagent.DeleteValue( REG_VAL_MEASUREVERHEAD );
+          nextagent.DeleteValue( REG_VAL_MEASUREOVERHEAD );
 
         if( mstrStorage != null && mstrStorage.Length > 0)
           nextagent.SetValue( REG_VAL_STORAGE, mstrStorage );
@@ -374,7 +373,7 @@ namespace prisaTix.Command
     
         this.mstrDebugFlags =  (String) nextagent.GetValue( REG_VAL_DEBUGFLAGS );
         
-        this.mfMeasureOverhead = Boolean.Parse((String) nextagent.GetValue( REG_VAL_MEASUREVERHEAD, "False"));
+        this.mfMeasureOverhead = Boolean.Parse((String) nextagent.GetValue( REG_VAL_MEASUREOVERHEAD, "False"));
 
         this.mstrStorage = (String) nextagent.GetValue( REG_VAL_STORAGE );
       }

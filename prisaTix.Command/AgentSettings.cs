@@ -25,11 +25,11 @@ namespace prisaTix.Command
         /// Written to both enable flags. CheckProfiling accepts any value that ends in "1".
         /// </summary>
         private const string ENV_REG_COR_PROFILING_VAL = "0x01";
-        private const string ENV_REG_COR_PROFIER_PATH = "COR_PROFILER_PATH";
+        private const string ENV_REG_COR_PROFILER_PATH = "COR_PROFILER_PATH";
         private const string ENV_REG_CORECLR_PROFILER = "CORECLR_PROFILER";
         private const string ENV_REG_CORECLR_PROFILING = "CORECLR_ENABLE_PROFILING";
-        private const string ENV_REG_CORECLR_PROFIER_PATH_32 = "CORECLR_PROFILER_PATH_32";
-        private const string ENV_REG_CORECLR_PROFIER_PATH_64 = "CORECLR_PROFILER_PATH_64";
+        private const string ENV_REG_CORECLR_PROFILER_PATH_32 = "CORECLR_PROFILER_PATH_32";
+        private const string ENV_REG_CORECLR_PROFILER_PATH_64 = "CORECLR_PROFILER_PATH_64";
 
         /// <summary>
         /// Event source "prisaTix Agent" under LOG_MASTER_KEY. RepairEventLogEntry creates it under
@@ -315,11 +315,11 @@ namespace prisaTix.Command
         {
             foreach (string guid in SupportedAgents.GetSupportedAgentGUIDs())
             {
-                string p1cls = ReadDefaultValueFromSubKey(local_machine32, @"SOFTWARE\Classes\CLSID\" + guid + @"\InprocServer32");
+                string cls32bit = ReadDefaultValueFromSubKey(local_machine32, @"SOFTWARE\Classes\CLSID\" + guid + @"\InprocServer32");
 
-                if (p1cls != null)
+                if (cls32bit != null)
                 {
-                    if (!System.IO.File.Exists(p1cls))
+                    if (!System.IO.File.Exists(cls32bit))
                     {
                         prisaTix.Command.RegistryHandler.IDtRegistry CLSIDKey = local_machine32.OpenSubKey(CLSID_KEY);
                         try
@@ -335,10 +335,10 @@ namespace prisaTix.Command
 
                 if (local_machine64 != null)
                 {
-                    string p2cls = ReadDefaultValueFromSubKey(local_machine64, @"SOFTWARE\Classes\CLSID\" + guid + @"\InprocServer32");
-                    if (p2cls != null)
+                    string cls64bit = ReadDefaultValueFromSubKey(local_machine64, @"SOFTWARE\Classes\CLSID\" + guid + @"\InprocServer32");
+                    if (cls64bit != null)
                     {
-                        if (!System.IO.File.Exists(p2cls))
+                        if (!System.IO.File.Exists(cls64bit))
                         {
                             try
                             {
@@ -497,12 +497,12 @@ namespace prisaTix.Command
                     environment.SetValue(ENV_REG_COR_PROFILING, ENV_REG_COR_PROFILING_VAL);
                     // Without COR_PROFILER_PATH, .NET Framework locates the profiler through its
                     // COM registration under CLSID.
-                    environment.DeleteValue(ENV_REG_COR_PROFIER_PATH);
+                    environment.DeleteValue(ENV_REG_COR_PROFILER_PATH);
                     environment.SetValue(ENV_REG_CORECLR_PROFILER, guid);
                     environment.SetValue(ENV_REG_CORECLR_PROFILING, ENV_REG_COR_PROFILING_VAL);
                     // CoreCLR takes one library path per bitness.
-                    environment.SetValue(ENV_REG_CORECLR_PROFIER_PATH_32, agent.FileName32);
-                    environment.SetValue(ENV_REG_CORECLR_PROFIER_PATH_64, agent.FileName64);
+                    environment.SetValue(ENV_REG_CORECLR_PROFILER_PATH_32, agent.FileName32);
+                    environment.SetValue(ENV_REG_CORECLR_PROFILER_PATH_64, agent.FileName64);
                 }
                 else
                 {
@@ -510,8 +510,8 @@ namespace prisaTix.Command
                     environment.DeleteValue(ENV_REG_COR_PROFILING);
                     environment.DeleteValue(ENV_REG_CORECLR_PROFILER);
                     environment.DeleteValue(ENV_REG_CORECLR_PROFILING);
-                    environment.DeleteValue(ENV_REG_CORECLR_PROFIER_PATH_32);
-                    environment.DeleteValue(ENV_REG_CORECLR_PROFIER_PATH_64);
+                    environment.DeleteValue(ENV_REG_CORECLR_PROFILER_PATH_32);
+                    environment.DeleteValue(ENV_REG_CORECLR_PROFILER_PATH_64);
                 }
             }
             finally

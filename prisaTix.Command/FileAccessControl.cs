@@ -199,46 +199,47 @@ namespace prisaTix.Command
         /// </summary>
         static public bool checkWorldAccess(string filename)
         {
-            // p1 absorbs the unused outputs. p2 points into the descriptor p3, so only p3 and the
-            // entry array are freed. Returns false when the security info cannot be read. A
-            // matching entry needs all rights bits and both inherit flags.
+            // unused takes the outputs that are not needed. dacl points into securityDescriptor, so
+            // only the descriptor and the entry array are freed. Returns false when the security
+            // info cannot be read. A matching entry needs all rights bits and both inherit flags.
             IntPtr sid = IntPtr.Zero;
-            IntPtr p1 = sid, p2 = sid, p3 = sid, p4 = sid, p5 = sid;
+            IntPtr unused = sid, dacl = sid, securityDescriptor = sid, entryPointer = sid, entries = sid;
             bool enough_access = false;
 
             if (GetNamedSecurityInfo(
                 filename,
                 SE_OBJECT_TYPE.SE_FILE_OBJECT,
                 DACL_SECURITY_INFORMATION,
-                out p1,
-                out p1,
-                out p2,
-                out p1,
-                out p3) != ERROR_SUCCESS)
+                out unused,
+                out unused,
+                out dacl,
+                out unused,
+                out securityDescriptor) != ERROR_SUCCESS)
             {
                 return false;
             }
 
-            ulong num = 0;
-            if (GetExplicitEntriesFromAcl(p2, out num, out p4) == ERROR_SUCCESS)
+            ulong entryCount = 0;
+            if (GetExplicitEntriesFromAcl(dacl, out entryCount, out entryPointer) == ERROR_SUCCESS)
             {
-                // Keeps the array start for LocalFree, because p4 advances through the loop.
-                p5 = p4;
+                // Keeps the array start for LocalFree, because entryPointer advances through the
+                // loop.
+                entries = entryPointer;
 
-                for (int i = 0; i < (int)num; i++)
+                for (int i = 0; i < (int)entryCount; i++)
                 {
-                    EXPLICIT_ACCESS entry = (EXPLICIT_ACCESS)Marshal.PtrToStructure(p4, typeof(EXPLICIT_ACCESS));
+                    EXPLICIT_ACCESS entry = (EXPLICIT_ACCESS)Marshal.PtrToStructure(entryPointer, typeof(EXPLICIT_ACCESS));
                     if (IsEveryoneTrustee(entry.Trustee) && (entry.grfAccessPermissions & FULL_CONTROL) == FULL_CONTROL && (entry.grfInheritance & SUB_CONTAINERS_AND_OBJECTS_INHERIT) == SUB_CONTAINERS_AND_OBJECTS_INHERIT)
                     {
                         enough_access = true;
                         break;
                     }
-                    p4 = new IntPtr(p4.ToInt64() + Marshal.SizeOf(typeof(EXPLICIT_ACCESS)));
+                    entryPointer = new IntPtr(entryPointer.ToInt64() + Marshal.SizeOf(typeof(EXPLICIT_ACCESS)));
                 }
             }
 
-            CleanLocalFree(p5);
-            CleanLocalFree(p3);
+            CleanLocalFree(entries);
+            CleanLocalFree(securityDescriptor);
 
             return enough_access;
         }
@@ -249,32 +250,32 @@ namespace prisaTix.Command
         /// </summary>
         static public bool grantWorldAccess(string filename)
         {
-            // Returns false if any step fails. The SID, the descriptor p2 and the new ACL p4 are
+            // Returns false if any step fails. The SID, the security descriptor and the new ACL are
             // freed on every path that gets past the SID conversion.
             IntPtr sid = IntPtr.Zero;
             if (!ConvertStringSidToSid(EVERYONE_SDDL, ref sid))
                 return false;
 
-            IntPtr p1 = IntPtr.Zero;
-            IntPtr p2 = p1, p3 = p1, p4 = p1;
+            IntPtr unused = IntPtr.Zero;
+            IntPtr securityDescriptor = unused, dacl = unused, newDacl = unused;
             bool success = false;
 
             if (GetNamedSecurityInfo(
                 filename,
                 SE_OBJECT_TYPE.SE_FILE_OBJECT,
                 DACL_SECURITY_INFORMATION,
-                out p1,
-                out p1,
-                out p3,
-                out p1,
-                out p2) == ERROR_SUCCESS)
+                out unused,
+                out unused,
+                out dacl,
+                out unused,
+                out securityDescriptor) == ERROR_SUCCESS)
             {
                 EXPLICIT_ACCESS explicitAccess = new EXPLICIT_ACCESS();
                 explicitAccess.grfAccessPermissions = FULL_CONTROL;
                 explicitAccess.grfAccessMode = ACCESS_MODE.GRANT_ACCESS;
                 explicitAccess.grfInheritance = SUB_CONTAINERS_AND_OBJECTS_INHERIT;
 
-                explicitAccess.Trustee.pMultipleTrustee = p1;
+                explicitAccess.Trustee.pMultipleTrustee = unused;
                 explicitAccess.Trustee.MultipleTrusteeOperation = (int)MULTIPLE_TRUSTEE_OPERATION.NO_MULTIPLE_TRUSTEE;
                 explicitAccess.Trustee.TrusteeType = TRUSTEE_TYPE.TRUSTEE_IS_UNKNOWN;
                 explicitAccess.Trustee.TrusteeForm = TRUSTEE_FORM.TRUSTEE_IS_SID;
@@ -283,19 +284,19 @@ namespace prisaTix.Command
                 EXPLICIT_ACCESS[] entries = new EXPLICIT_ACCESS[1];
                 entries[0] = explicitAccess;
 
-                // p3 is the file's current DACL, so existing entries are kept and the Everyone
+                // dacl is the file's current DACL, so existing entries are kept and the Everyone
                 // entry is added to them.
-                if (SetEntriesInAcl(1, entries, p3, out p4) == ERROR_SUCCESS)
+                if (SetEntriesInAcl(1, entries, dacl, out newDacl) == ERROR_SUCCESS)
                 {
                     // Only the DACL is applied, because of DACL_SECURITY_INFORMATION.
                     if (SetNamedSecurityInfo(
                         filename,
                         SE_OBJECT_TYPE.SE_FILE_OBJECT,
                         DACL_SECURITY_INFORMATION,
-                        p1,
-                        p1,
-                        p4,
-                        p1) == ERROR_SUCCESS)
+                        unused,
+                        unused,
+                        newDacl,
+                        unused) == ERROR_SUCCESS)
                     {
                         success = true;
                     }
@@ -303,8 +304,8 @@ namespace prisaTix.Command
             }
 
             CleanLocalFree(sid);
-            CleanLocalFree(p2);
-            CleanLocalFree(p4);
+            CleanLocalFree(securityDescriptor);
+            CleanLocalFree(newDacl);
 
             return success;
         }

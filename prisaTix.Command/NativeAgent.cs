@@ -151,29 +151,29 @@ namespace prisaTix.Command
       if( this.guid == null )
         return STR_AGENT_NONE;
 
-      String ex;
+      String text;
       // This guid is always labelled "4.1 or later" instead of its version and edition.
       if( guid.Equals("{DA7CFC47-3E35-4C4E-B495-534F93B28683}")) {
-			ex = "4.1 or later ";
+			text = "4.1 or later ";
 		} else {
-			ex = version;
+			text = version;
 			if( edition != null && edition.Length > 0) {
-				ex += " " + edition;
+				text += " " + edition;
 			}
 		}
 
       // Bitness suffix: "(x86)", "(x64)" or "(x86/x64)"; "()" if neither flag is set.
-      ex += " (";
+      text += " (";
       if( is32bit )
       {
-        ex += "x86";
+        text += "x86";
         if( is64bit )
-          ex += "/";
+          text += "/";
       }
       if( is64bit )
-        ex += "x64";
-      ex += ")";
-      return ex;
+        text += "x64";
+      text += ")";
+      return text;
     }
 
     /// <summary>
