@@ -291,9 +291,9 @@ namespace prisaTix.Command
             ClearParameters();
 
             HttpWebResponse webResponse = SendRESTRequest(String.Format("/rest/management/profiles/{0}/clear", profileName), true);
-            int statusCode = (int)webResponse.StatusCode;
+            HttpStatusCode statusCode = webResponse.StatusCode;
             webResponse.Close();
-            return 200 == statusCode;
+            return HttpStatusCode.OK == statusCode;
         }
 
         public string[] GetProfiles()
@@ -363,9 +363,9 @@ namespace prisaTix.Command
             ClearParameters();
 
             HttpWebResponse webResponse = SendRESTRequest("/rest/management/server/shutdown", true);
-            int statusCode = (int)webResponse.StatusCode;
+            HttpStatusCode statusCode = webResponse.StatusCode;
             webResponse.Close();
-            return 200 == statusCode;
+            return HttpStatusCode.OK == statusCode;
         }
 
         public virtual bool Restart()
@@ -373,9 +373,9 @@ namespace prisaTix.Command
             ClearParameters();
 
             HttpWebResponse webResponse = SendRESTRequest("/rest/management/server/restart", true);
-            int statusCode = (int)webResponse.StatusCode;
+            HttpStatusCode statusCode = webResponse.StatusCode;
             webResponse.Close();
-            return 200 == statusCode;
+            return HttpStatusCode.OK == statusCode;
         }
 
         public string CreateReport(string dashboardName, string source, string compare, string[] filter, bool includeLayout)

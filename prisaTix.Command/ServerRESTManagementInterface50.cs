@@ -11,9 +11,9 @@ namespace prisaTix.Command {
 		public override bool Shutdown() {
 			ClearParameters();
 			HttpWebResponse response = SendRESTRequest("/rest/management/server/shutdown", false);
-			int statusCode = (int)response.StatusCode;
+			HttpStatusCode statusCode = response.StatusCode;
 			response.Close();
-			return (statusCode == 200); // OK
+			return (statusCode == HttpStatusCode.OK);
 		}
 
 
@@ -23,9 +23,9 @@ namespace prisaTix.Command {
 		public override bool Restart() {
 			ClearParameters();
 			HttpWebResponse response = SendRESTRequest("/rest/management/server/restart", false);
-			int statusCode = (int)response.StatusCode;
+			HttpStatusCode statusCode = response.StatusCode;
 			response.Close();
-			return (statusCode == 200); // OK
+			return (statusCode == HttpStatusCode.OK);
 		}
 	}
 }

@@ -59,7 +59,7 @@ namespace prisaTix.Command {
 				foreach (DictionaryEntry kvp in additionalProperties) {
 					if (kvp.Key != null && kvp.Value != null) {
 						if (!regex.IsMatch((string)kvp.Key)) {
-							throw new Exception("Custom metadata key must contain only alphanumeric or underscore characters. Key '" + ((string)kvp.Key) + "' is invalid.");
+							throw new Exception("Custom metadata key must contain only alphanumeric or underscore characters. Key '" + kvp.Key + "' is invalid.");
 						}
 						additionalMetaDataSection.SetAttribute((string)kvp.Key, (string)kvp.Value);
 					}

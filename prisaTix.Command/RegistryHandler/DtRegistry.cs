@@ -99,13 +99,13 @@ namespace prisaTix.Command.RegistryHandler {
 			int result = DTNativeRegistryHandling.RegOpenKeyEx(this.key, name, 0, 0x2001F | getModeModifier(), out hResult);
 
 			switch (result) {
-				case 0:
+				case DTNativeRegistryHandling.ERROR_SUCCESS:
 					return new DtRegistry(mode, hResult, name);
 				case 1:
 					throw new DtRegistryException("Cannot open Registry key " + name + ": " + FormatMessage(result));
-				// Result 2 returns null instead of throwing, so callers must check for null; every
-				// other non-zero code throws.
-				case 2:
+				// ERROR_FILE_NOT_FOUND returns null instead of throwing, so callers must check for
+				// null; every other non-zero code throws.
+				case DTNativeRegistryHandling.ERROR_FILE_NOT_FOUND:
 					return null;
 				default:
 					throw new DtRegistryException("Cannot open Registry key " + name + ": " + FormatMessage(result));
@@ -178,7 +178,6 @@ namespace prisaTix.Command.RegistryHandler {
 			int size;
 			int index, result;
 			StringCollection strings;
-			string tempString;
 
 			try {
 				index = 0;
@@ -192,8 +191,7 @@ namespace prisaTix.Command.RegistryHandler {
 					result = DTNativeRegistryHandling.RegEnumKeyEx(key, index, lpName, ref size, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 					switch (result) {
 						case DTNativeRegistryHandling.ERROR_SUCCESS:
-							tempString = Marshal.PtrToStringUni(lpName);
-							strings.Add(tempString);
+							strings.Add(Marshal.PtrToStringUni(lpName));
 							// The index advances only on success and the loop ends at
 							// ERROR_NO_MORE_ITEMS, so a key without subkeys yields an empty array.
 							index++;
@@ -239,7 +237,6 @@ namespace prisaTix.Command.RegistryHandler {
 			int size;
 			int index, result;
 			StringCollection strings;
-			string tempString;
 
 			try {
 				index = 0;
@@ -252,8 +249,7 @@ namespace prisaTix.Command.RegistryHandler {
 					result = DTNativeRegistryHandling.RegEnumValue(key, index, lpName, ref size, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 					switch (result) {
 						case DTNativeRegistryHandling.ERROR_SUCCESS:
-							tempString = Marshal.PtrToStringUni(lpName);
-							strings.Add(tempString);
+							strings.Add(Marshal.PtrToStringUni(lpName));
 							index++;
 							break;
 
