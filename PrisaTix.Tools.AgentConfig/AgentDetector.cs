@@ -74,7 +74,7 @@ namespace PrisaTix.Tools.AgentConfig
             }
 
             FileVersionInfo bootstrapVersionInfo = null;
-            FileVersionInfo dotnetCoreVersionInfo = null;
+            FileVersionInfo agentCoreVersionInfo = null;
             FileVersionInfo oneAgentVersionInfo = null;
 
             ProcessInfo.Module module;
@@ -87,7 +87,7 @@ namespace PrisaTix.Tools.AgentConfig
             if (processInfo.TryGetCachedModule("dtagentcore", out module))
             {
                 result.IsAgentCoreDllLoaded = DllLoadedStatus.Loaded;
-                dotnetCoreVersionInfo = module.GetFileVersionInfo();
+                agentCoreVersionInfo = module.GetFileVersionInfo();
             }
 
             if (processInfo.TryGetCachedModule("oneagentcore", out module))
@@ -116,7 +116,7 @@ namespace PrisaTix.Tools.AgentConfig
             }
 
             result.DtBootstrapAgentVersion = SafeGetProductVersion(bootstrapVersionInfo);
-            result.DtAgentVersion = SafeGetProductVersion(dotnetCoreVersionInfo);
+            result.DtAgentVersion = SafeGetProductVersion(agentCoreVersionInfo);
             result.OneAgentVersion = SafeGetProductVersion(oneAgentVersionInfo);
     
             return result;
@@ -144,10 +144,10 @@ namespace PrisaTix.Tools.AgentConfig
         /// <summary>
         /// Turns a missing or empty product version into null, so callers can test for one case.
         /// </summary>
-        private static string SafeGetProductVersion(FileVersionInfo oneAgentVersionInfo)
+        private static string SafeGetProductVersion(FileVersionInfo versionInfo)
         {
-            if (oneAgentVersionInfo != null && oneAgentVersionInfo.ProductVersion != null && oneAgentVersionInfo.ProductVersion.Length > 0)
-                return oneAgentVersionInfo.ProductVersion;
+            if (versionInfo != null && versionInfo.ProductVersion != null && versionInfo.ProductVersion.Length > 0)
+                return versionInfo.ProductVersion;
             return null;
         }
     }

@@ -249,7 +249,7 @@ namespace PrisaTix.Tools.AgentConfig
 			}
 
             key.SetValue(REG_VAL_ACTIVE, mfActive.ToString());
-            key.SetValue(REG_VAL_NAME, mstrAgentName.ToString());
+            key.SetValue(REG_VAL_NAME, mstrAgentName);
 			// The UI shows "<any>" and the registry holds "*"; readRegKey maps it back.
 			if (mstrPath.CompareTo("<any>") == 0) {
 				key.SetValue(REG_VAL_PATH, "*");

@@ -680,16 +680,16 @@ namespace PrisaTix.Tools.AgentConfig
 				// '\' or '/', with path keeping what precedes it. "C:\Apps\foo.exe" gives path
 				// "C:\Apps" and proc "foo.exe". "foo.exe", with no separator, gives path "<any>"
 				// and proc "foo.exe". An empty path gives proc "" and path "<any>".
-				int t = path.LastIndexOfAny(new char[]{'\\', '/'});
-				if(t < 0)
+				int separator = path.LastIndexOfAny(new char[]{'\\', '/'});
+				if(separator < 0)
 				{
 					proc = path;
 					path = "<any>";
 				}
 				else
 				{
-					proc = path.Substring(t + 1, path.Length - t - 1);
-					path = path.Substring(0, t);
+					proc = path.Substring(separator + 1, path.Length - separator - 1);
+					path = path.Substring(0, separator);
 				}
 
                 configWizard.NewAgentEntry = new AgentEntry(path, proc, cmdLn, configWizard.Local_Machine);
@@ -697,7 +697,7 @@ namespace PrisaTix.Tools.AgentConfig
                 configWizard.NewAgentEntry.Setting = null;
                 configWizard.NewAgentEntry.Dirty = true;
 
-                configWizard.ShowConfigWizardPage(1, false);
+                configWizard.ShowConfigWizardPage(ConfigWizard.CONFIG_WIZARD_PAGE_2, false);
             }
             catch (Exception ex)
             {

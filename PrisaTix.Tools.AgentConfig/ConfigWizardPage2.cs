@@ -31,8 +31,8 @@ namespace PrisaTix.Tools.AgentConfig
 		private System.Windows.Forms.TextBox mTxtAgentName;
 		private System.Windows.Forms.GroupBox groupBox3;
 		private System.Windows.Forms.Label label3;
-		private System.Windows.Forms.Label mLabPath;
 		private System.Windows.Forms.Label mLabProc;
+		private System.Windows.Forms.Label mLabPath;
 		private System.Windows.Forms.TextBox mTxtProc;
 		private System.Windows.Forms.ComboBox mLstPath;
 		private System.Windows.Forms.TextBox mTxtCommandLine;
@@ -59,7 +59,7 @@ namespace PrisaTix.Tools.AgentConfig
 		private String HINT_DPORT = "Configure the port of the Prisatix Server (default value: 9998).";
 		private String HINT_LOGFILE = "Configure the path and the filename for writing the logfiles. Note: Read and write permissions for the containing directory are necessary.";
 		private String HINT_LOGLEVEL = "Configure the log level for the log file (default level: Info).";
-		private String HINT_CLOGEVEL = "Configure the log level for writing to the console (default level: Info).";
+		private String HINT_CLOGLEVEL = "Configure the log level for writing to the console (default level: Info).";
 		private String HINT_CMDLINE = "Specify a partial command line. Note: when set, only those processes are handled that contain the specified value in the command line.";
 		private String INVALID_ADDRESS = "Invalid address!";
 		private String INVALID_LOGFILE = "Invalid log file path!";
@@ -125,8 +125,8 @@ namespace PrisaTix.Tools.AgentConfig
 			this.mTxtAgentName = new System.Windows.Forms.TextBox();
 			this.groupBox3 = new System.Windows.Forms.GroupBox();
 			this.label3 = new System.Windows.Forms.Label();
-			this.mLabPath = new System.Windows.Forms.Label();
 			this.mLabProc = new System.Windows.Forms.Label();
+			this.mLabPath = new System.Windows.Forms.Label();
 			this.mTxtProc = new System.Windows.Forms.TextBox();
 			this.mLstPath = new System.Windows.Forms.ComboBox();
 			this.mTxtCommandLine = new System.Windows.Forms.TextBox();
@@ -334,8 +334,8 @@ namespace PrisaTix.Tools.AgentConfig
 			this.groupBox3.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
 						| System.Windows.Forms.AnchorStyles.Right)));
 			this.groupBox3.Controls.Add(this.label3);
-			this.groupBox3.Controls.Add(this.mLabPath);
 			this.groupBox3.Controls.Add(this.mLabProc);
+			this.groupBox3.Controls.Add(this.mLabPath);
 			this.groupBox3.Controls.Add(this.mTxtProc);
 			this.groupBox3.Controls.Add(this.mLstPath);
 			this.groupBox3.Controls.Add(this.mTxtCommandLine);
@@ -356,23 +356,23 @@ namespace PrisaTix.Tools.AgentConfig
 			this.label3.Text = "Command Line:";
 			this.label3.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
 			//
-			// mLabPath
-			//
-			this.mLabPath.Location = new System.Drawing.Point(16, 23);
-			this.mLabPath.Name = "mLabPath";
-			this.mLabPath.Size = new System.Drawing.Size(80, 16);
-			this.mLabPath.TabIndex = 2;
-			this.mLabPath.Text = "Process Name:";
-			this.mLabPath.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-			//
 			// mLabProc
 			//
-			this.mLabProc.Location = new System.Drawing.Point(16, 69);
+			this.mLabProc.Location = new System.Drawing.Point(16, 23);
 			this.mLabProc.Name = "mLabProc";
 			this.mLabProc.Size = new System.Drawing.Size(80, 16);
-			this.mLabProc.TabIndex = 6;
-			this.mLabProc.Text = "Path:";
+			this.mLabProc.TabIndex = 2;
+			this.mLabProc.Text = "Process Name:";
 			this.mLabProc.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+			//
+			// mLabPath
+			//
+			this.mLabPath.Location = new System.Drawing.Point(16, 69);
+			this.mLabPath.Name = "mLabPath";
+			this.mLabPath.Size = new System.Drawing.Size(80, 16);
+			this.mLabPath.TabIndex = 6;
+			this.mLabPath.Text = "Path:";
+			this.mLabPath.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
 			//
 			// mTxtProc
 			//
@@ -963,7 +963,7 @@ namespace PrisaTix.Tools.AgentConfig
 
 		private void mBoxConsoleLevel_Enter(object sender, EventArgs e)
 		{
-			this.HintTextValue.Text = HINT_CLOGEVEL;
+			this.HintTextValue.Text = HINT_CLOGLEVEL;
 		}
 
 		private void mTxtServerName_Enter(object sender, EventArgs e)
@@ -1014,7 +1014,7 @@ namespace PrisaTix.Tools.AgentConfig
 
 		private void btBack_Click(object sender, EventArgs e)
 		{
-			configWizard.ShowConfigWizardPage(0, false);
+			configWizard.ShowConfigWizardPage(ConfigWizard.CONFIG_WIZARD_PAGE_1, false);
 		}
 
 		private void mButCancel_Click(object sender, EventArgs e)

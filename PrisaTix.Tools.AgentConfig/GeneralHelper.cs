@@ -35,8 +35,7 @@ namespace PrisaTix.Tools.AgentConfig
             // Write leaves the position at the end of the stream, so it must be rewound before
             // Deserialize can read from the start.
             ms.Seek(0, System.IO.SeekOrigin.Begin);
-            Object obj = bf.Deserialize(ms);
-            return obj;
+            return bf.Deserialize(ms);
         }
         #endregion
 

@@ -96,7 +96,7 @@ namespace PrisaTix.Tools.AgentConfig
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = "Log File";
 			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.LogfileViewer_FormClosing);
-			this.Shown += new System.EventHandler(this.LogfileViewer_Load);
+			this.Shown += new System.EventHandler(this.LogfileViewer_Shown);
 			this.ResumeLayout(false);
 		}
         
@@ -161,7 +161,7 @@ namespace PrisaTix.Tools.AgentConfig
 		}
 		
 		private bool closeWasPressed = false;
-		private void LogfileViewer_Load(object sender, System.EventArgs e)
+		private void LogfileViewer_Shown(object sender, System.EventArgs e)
 		{
 			// A missing file leaves the box empty, with no message.
 			if (File.Exists(logfileName))

@@ -77,7 +77,6 @@ namespace PrisaTix.Tools.AgentConfig
 			foreach (KeyValuePair<ProcessInfo, ManagementObject> p in GetProcessEnumerable(GetProcessManagementObjects()))
 			{
 				ProcessInfo pInfo = p.Key;
-				ManagementObject mgmtObj = p.Value;
 
 				bool fireProcessAdded = false;
 				lock (processList)
@@ -143,12 +142,12 @@ namespace PrisaTix.Tools.AgentConfig
 				EventLogWrapper.WriteDebugEntry("ProcessListModel#RefreshCurrentProcesses", "Started to refresh the list of current processes.", EventLogEntryType.Information);
 
 				List<KeyValuePair<ProcessInfo, ManagementObject>> processesToHandover = new List<KeyValuePair<ProcessInfo, ManagementObject>>();
-				ManagementObjectCollection mgmgObjects = GetProcessManagementObjects();
+				ManagementObjectCollection mgmtObjects = GetProcessManagementObjects();
 
-				int total = mgmgObjects.Count;
+				int total = mgmtObjects.Count;
 				int current = 0;
 
-				foreach (KeyValuePair<ProcessInfo, ManagementObject> p in GetProcessEnumerable(mgmgObjects))
+				foreach (KeyValuePair<ProcessInfo, ManagementObject> p in GetProcessEnumerable(mgmtObjects))
 				{
 					// Computed before current is incremented, so the first report is 0; with 200
 					// objects the 51st reports 25. Skipped objects still count in total, and the

@@ -15,7 +15,7 @@ namespace PrisaTix.Tools.AgentConfig {
 		private delegate void EnableDisableControlInvoker(Control control, bool enable);
 		private delegate void ShowHideControlInvoker(Control control, bool visible);
 		private delegate void SetLabelTextInvoker(Label label, string str);
-		private delegate void SetSetLabelImageIndexInvoker(Label label, int imageIndex);
+		private delegate void SetLabelImageIndexInvoker(Label label, int imageIndex);
 		private delegate void SetCheckboxTextInvoker(CheckBox checkbox, string str);
 		private delegate void SetProgressBarValueInvoker(ProgressBar progressBar, int val);
 		private delegate void SetTooltipTextInvoker(ToolTip toolTip, Control control, string caption);
@@ -98,7 +98,7 @@ namespace PrisaTix.Tools.AgentConfig {
 				return;
 			}
 			if (label.InvokeRequired){
-				label.BeginInvoke(new SetSetLabelImageIndexInvoker(SetLabelImageIndex), label, imageIndex);
+				label.BeginInvoke(new SetLabelImageIndexInvoker(SetLabelImageIndex), label, imageIndex);
 			} else {
 				label.ImageIndex = imageIndex;
 			}
